@@ -251,8 +251,8 @@ namespace SurvivalMovementExertion
             if (burst == MovementAudioPhase.Push || burst == MovementAudioPhase.Adrenaline)
                 Phase = burst;
             else
-                Phase = heavy ? (hillActive ? MovementAudioPhase.HillCharge : MovementAudioPhase.FlatRun)
-                              : MovementAudioPhase.Ambient;
+                Phase = heavy ? (hillActive ? MovementAudioPhase.Hill : MovementAudioPhase.Flow)
+                              : MovementAudioPhase.Start;
             return Phase;
         }
     }

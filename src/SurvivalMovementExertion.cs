@@ -8,7 +8,6 @@ using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace SurvivalMovementExertion
 {
@@ -174,7 +173,7 @@ namespace SurvivalMovementExertion
         /// </summary>
         private bool IsRecoveryBarActive(Player player)
         {
-            if (player == null || player.GetStamina() >= 1f)
+            if (player == null || player.GetStaminaPercentage() >= 1f)
             {
                 return false;
             }

@@ -6,8 +6,6 @@ using UnityEngine;
 
 namespace SurvivalMovementExertion
 {
-    [BepInPlugin("com.example.survivalmovementexertion", "Realistic Running", "1.6.11")]
-    [BepInProcess("valheim.exe")]
     public sealed partial class SurvivalMovementExertionPlugin : BaseUnityPlugin
     {
         /// <summary>

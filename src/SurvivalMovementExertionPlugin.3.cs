@@ -5,12 +5,9 @@ using HarmonyLib;
 using System;
 using System.Reflection;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace SurvivalMovementExertion
 {
-    [BepInPlugin("com.jalneto.survivalmovementexertion", "Realistic Running", "1.6.11")]
-    [BepInProcess("valheim.exe")]
     public sealed partial class SurvivalMovementExertionPlugin : BaseUnityPlugin
     {
         private void MigratePerceptibilityDefaults()
@@ -460,7 +457,7 @@ namespace SurvivalMovementExertion
             {
                 // Only a prefix, postfix and finalizer are applied. No transpiler or IL
                 // manipulator is passed.
-                harmony.Patch(target, prefix, postfix, null, finalizer, null);
+                harmony.Patch(target, prefix, postfix, null, finalizer);
                 LogVerbose("Realistic Running: patched " + targetName + ".");
                 return true;
             }

@@ -249,7 +249,7 @@ namespace SurvivalMovementExertion
                 StopMovementAudio(); return;
             }
             MovementAudioPhase desiredPhase = pushState == PushState.Adrenaline ? MovementAudioPhase.Adrenaline
-                : (pushState == PushState.Pushing ? MovementAudioPhase.Push : MovementAudioPhase.None);
+                : (pushState == PushState.Pushing ? MovementAudioPhase.Push : MovementAudioPhase.Silent);
             MovementAudioPhase effectivePhase = movementAudioSequence.Step(
                 flatRunning, climbingSlope, desiredPhase, Time.deltaTime, runStartAudioSeconds.Value);
             bool stompActive = movementAudioSequence.RunSeconds >= Mathf.Max(0.1f, runStartAudioSeconds.Value);
@@ -261,8 +261,8 @@ namespace SurvivalMovementExertion
             bool mediumIntensity = exertionNow >= 20f;
             bool overlayActive = heavyIntensity || effectivePhase == MovementAudioPhase.Hill || effectivePhase == MovementAudioPhase.Push || effectivePhase == MovementAudioPhase.Adrenaline;
             bool anyBaselineBreath = IsAnyRecoveryBreathingActive();
-            // The None phase selects no breath layer, so all three breath layers fade to zero.
-            LoopingAudioLayer breathLayer = effectivePhase == MovementAudioPhase.None ? null
+            // The Silent phase selects no breath layer, so all three breath layers fade to zero.
+            LoopingAudioLayer breathLayer = effectivePhase == MovementAudioPhase.Silent ? null
                 : (overlayActive ? heavyBreathLayer : (mediumIntensity ? flowBreathLayer : shallowBreathLayer));
             // Footsteps play only until RunSeconds reaches the run-start threshold (at least 0.1
             // s), and never in the Silent phase.

@@ -67,7 +67,7 @@ namespace SurvivalMovementExertion
 
             // The vignette is still updated while the heartbeat is silenced, so any flash in
             // progress keeps decaying.
-            if ((audioDebugMuted || audioSoloPreview != AudioPreviewTier.None || !enableExhaustionHeartbeat.Value || heartbeatAudioSource == null || heartbeatClip == null) || heartbeatPlayOneShotMethod == null)
+            if ((audioDebugMuted || audioSoloPreview != 0 || !enableExhaustionHeartbeat.Value || heartbeatAudioSource == null || heartbeatClip == null) || heartbeatPlayOneShotMethod == null)
             {
                 UpdateBloodPulseVignette();
                 return;

@@ -101,7 +101,7 @@ namespace SurvivalMovementExertion
             // This way stamina that crosses the threshold just after sprint is released still
             // triggers recovery.
             bool sprintContext = actuallySprinting || wasSprinting || sprintBuild > 0.2f;
-            if (pushState == PushState.None && RecoveryMovementPolicy.ShouldBeginBaseline(
+            if (pushState == PushState.Normal && RecoveryMovementPolicy.ShouldBeginBaseline(
                 sprintContext,
                 player.GetStamina(),
                 stamina,

@@ -415,9 +415,8 @@ namespace SurvivalMovementExertion
 
             if (harmony != null)
             {
-                // UnpatchSelf removes only the patches registered under this Harmony instance's
-                // id.
-                harmony.UnpatchSelf();
+                // UnpatchAll with this id removes only the patches registered under PluginGuid.
+                harmony.UnpatchAll(PluginGuid);
             }
 
             ReleaseSurvivalViewAuthority();
