@@ -112,7 +112,7 @@ namespace SurvivalMovementExertion
                 int frameCount = samples.Length / Mathf.Max(1, channels);
                 // This name carries the "RealisticRunning_" prefix that
                 // RemoveStaleMovementAudioSources and StopAllRecognizedRunningAudio match, so both
-                // also stop this source, and the cleanup destroys it with its clip.
+                // also stop this source, and a later load's cleanup destroys it with its clip.
                 object clip = createMethod.Invoke(null, new object[] { "RealisticRunning_BloodPulse", frameCount, channels, sampleRate, false });
                 if (clip == null) { bloodPulseStatus = "Unity could not create the blood pulse clip"; return; }
                 bool dataAccepted = (bool)setDataMethod.Invoke(clip, new object[] { samples, 0 });

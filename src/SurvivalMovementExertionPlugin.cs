@@ -388,8 +388,9 @@ namespace SurvivalMovementExertion
             // settings.
             InstallPatches();
             TryLoadHeartbeatAudio();
-            TryLoadBloodPulseAudio();
+            // Movement audio first: its stale-source cleanup would destroy the new blood-pulse source.
             TryLoadMovementAudio();
+            TryLoadBloodPulseAudio();
             Logger.LogInfo(PluginName + " " + PluginVersion + " loaded.");
         }
 
