@@ -9,12 +9,6 @@ namespace Tests
     /// <summary>Jobs 3 to 9: input smoothing, speed, run drain, exertion, the fatigue lock, push states and their persistence.</summary>
     public class MovementTests
     {
-        /// <summary>The speed factor the game applied to its run speed in the last frame.</summary>
-        private static float RunFactor(Example.Host host)
-        {
-            return Scene.Speed(host) / (host.Player.GetMoveDir().magnitude * host.Player.m_runSpeed);
-        }
-
         [Fact]
         public void InputSmoothingEasesTheMagnitudeAndKeepsTheHeading()
         {
@@ -31,17 +25,17 @@ namespace Tests
         {
             var host = Scene.Start();
             host.Run("run 0.02");
-            Assert.Equal(0.72f * 1.45f, RunFactor(host), 2);
+            Assert.Equal(0.72f * 1.45f, Scene.RunFactor(host), 2);
             host.Run("run 1.36");
-            Assert.Equal(1.45f, RunFactor(host), 2);
+            Assert.Equal(1.45f, Scene.RunFactor(host), 2);
             host.Run("back 1");
-            Assert.Equal(1.45f * 0.7f, RunFactor(host), 2);
+            Assert.Equal(1.45f * 0.7f, Scene.RunFactor(host), 2);
             host.Run("side 1");
-            Assert.Equal(1.45f * 0.86f, RunFactor(host), 2);
+            Assert.Equal(1.45f * 0.86f, Scene.RunFactor(host), 2);
 
             host.Player.m_maxStamina = host.Player.m_stamina = 1000f;
             host.Run("run 60");
-            Assert.InRange(RunFactor(host), 1.45f * 0.84f, 1.45f * 0.9f);
+            Assert.InRange(Scene.RunFactor(host), 1.45f * 0.84f, 1.45f * 0.9f);
         }
 
         [Fact]
@@ -114,7 +108,7 @@ namespace Tests
             Assert.Contains("entered Pushing.", Scene.Log);
             host.Run("tap 14");
             Assert.Contains("entered Adrenaline", Scene.Log);
-            Assert.Equal(1.45f * 1.1f, RunFactor(host), 2);
+            Assert.Equal(1.45f * 1.1f, Scene.RunFactor(host), 2);
             before = host.Player.GetStamina();
             host.Run("run 2");
             Assert.Equal(0.15f * 10f * 2f * 0.5f, before - host.Player.GetStamina(), 1);
@@ -127,7 +121,7 @@ namespace Tests
             host.Run("tap 2");
             host.Run("run 1");
             Assert.Contains("returned to Normal movement (stamina available)", Scene.Log);
-            Assert.Equal(1.45f, RunFactor(host), 2);
+            Assert.Equal(1.45f, Scene.RunFactor(host), 2);
         }
 
         [Fact]
@@ -167,7 +161,7 @@ namespace Tests
             host.Run("reload");
             host.Run("run 2");
             Assert.Matches("restored push state Adrenaline with 20[78]\\.[0-9] seconds remaining", Scene.Log);
-            Assert.Equal(1.45f * 1.1f, RunFactor(host), 2);
+            Assert.Equal(1.45f * 1.1f, Scene.RunFactor(host), 2);
 
             host = Scene.Start("Debug/EnableDebugControls=true", "Debug/EnableVerboseLogging=true");
             host.Run("jog 0.1");

@@ -28,6 +28,10 @@ namespace Tests
                 File.WriteAllLines(ConfigPath, settings.Select(s => s.Split('/', 2)).GroupBy(s => s[0])
                     .SelectMany(g => new[] { "[" + g.Key + "]" }.Concat(g.Select(s => s[1].Replace("=", " = ")))));
             }
+            SurvivalMovementExertion.SurvivalMovementExertionBridge.ExternalMovementMultiplier = null;
+            SurvivalMovementExertion.SurvivalMovementExertionBridge.ExternalRunDrainMultiplier = null;
+            SurvivalMovementExertion.SurvivalMovementExertionBridge.ExternalExertionGainMultiplier = null;
+            SurvivalMovementExertion.SurvivalMovementExertionBridge.ExternalRecoveryMultiplier = null;
             return new Host(Root);
         }
 
@@ -47,5 +51,11 @@ namespace Tests
         }
 
         public static float Speed(Host host) { return host.Player.GetVelocity().magnitude; }
+
+        /// <summary>The speed factor the game applied to its run speed in the last frame.</summary>
+        public static float RunFactor(Host host)
+        {
+            return Speed(host) / (host.Player.GetMoveDir().magnitude * host.Player.m_runSpeed);
+        }
     }
 }
