@@ -82,9 +82,8 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, object> properties = new Dictionary<string, object>();
 
-        public Material(Shader shader) { this.shader = shader; }
+        public Material(Shader shader) { }
 
-        public Shader shader { get; private set; }
         public void SetFloat(string property, float value) { properties[property] = value; }
         public void SetTexture(string property, Texture value) { properties[property] = value; }
         public void SetVector(string property, Vector4 value) { properties[property] = value; }
