@@ -131,6 +131,11 @@ namespace Tests
             Assert.Contains(GUI.Draws, d => d.text != null && d.text.EndsWith("s") && d.rect.x == 810f + 300f + 6f);
             Assert.Contains(GUI.Draws, d => d.texture != null && d.rect.x == 810f && d.rect.y == 1080f - 70f + 5f && d.rect.width == 300f && d.rect.height == 10f);
 
+            // Still recovering with a few stamina points: the bar stays until stamina is full or recovery ends.
+            host.Run("stand 2");
+            Assert.False(host.StaminaBar.gameObject.activeSelf);
+            Assert.Contains(GUI.Draws, d => d.text == "RECOVERING");
+
             host.Run("stand 65");
             Assert.True(host.StaminaBar.gameObject.activeSelf);
             Assert.DoesNotContain(GUI.Draws, d => d.text == "RECOVERING");
