@@ -8,7 +8,7 @@ namespace Tests
     public class LoadTests
     {
         [Fact]
-        public void LoadWritesEveryEntryPatchesNineTargetsAndLoadsTheSounds()
+        public void LoadWritesEveryEntryPatchesEveryTargetAndLoadsTheSounds()
         {
             var host = Scene.Start("Debug/EnableVerboseLogging=true");
             string config = File.ReadAllText(Scene.ConfigPath);
