@@ -206,6 +206,7 @@ namespace SurvivalMovementExertion
                     // are retried on every call and the method returns quietly.
                     hudInstanceField = typeof(Hud).GetField("m_instance", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
                     hudStaminaBarRootField = typeof(Hud).GetField("m_staminaBar2Root", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                    hudIsVisibleMethod = typeof(Hud).GetMethod("IsVisible", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                 }
 
                 Hud hud = hudInstanceField == null ? null : hudInstanceField.GetValue(null) as Hud;
