@@ -288,10 +288,7 @@ namespace SurvivalMovementExertion
                 "Clear central radius that remains crisp when the peripheral blur overlay is at maximum strength. Lower values create more outer-edge focus loss.");
             enableExhaustionHeartbeat = Config.Bind("Audio", "EnableExhaustionHeartbeat", true,
                 "Plays the supplied double-heartbeat sample as physical exhaustion builds, then spaces the beats out and fades them during recovery.");
-            // The default is the WindRushClearRadius constant, which ExhaustionBreathInitialVolume
-            // also uses. Changing that constant moves both defaults, but only for players with no
-            // saved value.
-            heartbeatStartPressure = Config.Bind("Audio", "HeartbeatStartPressure", WindRushClearRadius,
+            heartbeatStartPressure = Config.Bind("Audio", "HeartbeatStartPressure", 0.42f,
                 "Exhaustion pressure where the heartbeat first becomes audible. It remains silent during ordinary jogging and light sprinting.");
             heartbeatRecoveryBpm = Config.Bind("Audio", "HeartbeatRecoveryBPM", 88f,
                 "Slowest audible heartbeat rate during the tail end of recovery.");
@@ -333,8 +330,7 @@ namespace SurvivalMovementExertion
                 "Baseline exhaustion breathing reaches calm after this many seconds while standing or walking.");
             exhaustionBreathJogRecoverySeconds = Config.Bind("Audio", "ExhaustionBreathJogRecoverySeconds", 120f,
                 "Baseline exhaustion breathing reaches calm after this many seconds while exhausted and continuing to jog.");
-            // Shares its default with HeartbeatStartPressure through WindRushClearRadius.
-            exhaustionBreathInitialVolume = Config.Bind("Audio", "ExhaustionBreathInitialVolume", WindRushClearRadius,
+            exhaustionBreathInitialVolume = Config.Bind("Audio", "ExhaustionBreathInitialVolume", 0.42f,
                 "Immediate heavy-breath volume when normal sprint exhaustion begins.");
             exhaustionBreathInitialPitch = Config.Bind("Audio", "ExhaustionBreathInitialPitch", 1.15f,
                 "Initial heavy-breath clip pitch. The gasp rate itself slows through timed retriggers during recovery.");

@@ -343,7 +343,7 @@ namespace SurvivalMovementExertion
             float maximum = Mathf.Clamp(maximumCombinedRunDrainMultiplier.Value, 0.25f, 8f);
             return Mathf.Clamp(
                 lastRunDrainMultiplier,
-                MinimumDuration,
+                0.01f,
                 maximum);
         }
 
@@ -479,10 +479,10 @@ namespace SurvivalMovementExertion
             float exertionIntensity = SmoothStep01(normalized);
 
             float stamina = Mathf.Clamp01(player.GetStaminaPercentage());
-            // This is 1 at or below 5% stamina and falls to 0 at WindRushClearRadius.
+            // This is 1 at or below 5% stamina and falls to 0 at 42%.
             float lowStaminaIntensity = 1f - Mathf.InverseLerp(
                 0.05f,
-                WindRushClearRadius,
+                0.42f,
                 stamina);
 
             float recoveryBreathing = IsAnyRecoveryBreathingActive()

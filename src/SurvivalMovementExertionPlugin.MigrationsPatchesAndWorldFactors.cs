@@ -49,7 +49,7 @@ namespace SurvivalMovementExertion
                 changed = true;
             }
 
-            if (Mathf.Abs(maximumTunnelVisionAlpha.Value - WindRushClearRadius) < MinimumInputMagnitude ||
+            if (Mathf.Abs(maximumTunnelVisionAlpha.Value - 0.42f) < MinimumInputMagnitude ||
                 Mathf.Abs(maximumTunnelVisionAlpha.Value - 0.58f) < MinimumInputMagnitude)
             {
                 maximumTunnelVisionAlpha.Value = 0.78f;
@@ -102,7 +102,7 @@ namespace SurvivalMovementExertion
             if (Mathf.Abs(maximumTunnelVisionAlpha.Value - 0.78f) < MinimumInputMagnitude ||
                 Mathf.Abs(maximumTunnelVisionAlpha.Value - 0.62f) < MinimumInputMagnitude)
             {
-                // Chains with the earlier alpha block: WindRushClearRadius or 0.58 become 0.78
+                // Chains with the earlier alpha block: 0.42 or 0.58 become 0.78
                 // there and then 0.68 here. A value of exactly 0.78 or 0.62 is treated as
                 // untouched even if chosen by hand.
                 maximumTunnelVisionAlpha.Value = 0.68f;
@@ -741,14 +741,14 @@ namespace SurvivalMovementExertion
             }
 
             Vector3 normal = player.GetLastGroundNormal();
-            if (normal.sqrMagnitude <= MinimumDuration)
+            if (normal.sqrMagnitude <= 0.01f)
             {
                 return;
             }
 
             normal.Normalize();
             cachedSlopeAngle = Vector3.Angle(normal, Vector3.up);
-            if (cachedSlopeAngle <= MinimumDuration)
+            if (cachedSlopeAngle <= 0.01f)
             {
                 return;
             }
@@ -764,7 +764,7 @@ namespace SurvivalMovementExertion
             uphill.Normalize();
             float alignment = Vector3.Dot(movementDirection.normalized, uphill);
             // A positive dot product means part of the movement points uphill.
-            cachedClimbingSlope = alignment > MinimumDuration;
+            cachedClimbingSlope = alignment > 0.01f;
 
             // Applied whenever a usable slope exists, whether the movement is uphill or downhill.
             // Example: a configured 0.8 clamps to 0.5, giving 1.5.

@@ -247,7 +247,7 @@ namespace SurvivalMovementExertion
             // Once the haze is drawn it is at least 12% of the maximum alpha. The wave then adds a
             // −4% to +6% shimmer.
             float alpha = maximumAlpha * Mathf.Lerp(0.12f, 1f, amount);
-            float waveSpeed = Mathf.Lerp(0.18f, WindRushClearRadius, amount);
+            float waveSpeed = Mathf.Lerp(0.18f, 0.42f, amount);
             float wave = 0.5f + 0.5f * Mathf.Sin(Time.time * Mathf.PI * 2f * waveSpeed);
             alpha *= Mathf.Lerp(0.96f, 1.06f, wave);
 
@@ -333,7 +333,7 @@ namespace SurvivalMovementExertion
                 float outerRadius = clearRadius;
                 float innerRadius = Mathf.Max(0f, clearRadius - fadeBandWidth);
                 Color washedColdHighlight = new Color(0.82f, 0.89f, 0.97f, 1f);
-                Color desaturatedCoolShade = new Color(0.34f, WindRushClearRadius, 0.52f, 1f);
+                Color desaturatedCoolShade = new Color(0.34f, 0.42f, 0.52f, 1f);
                 Color highlightColour = Color.Lerp(washedColdHighlight, desaturatedCoolShade, eased * 0.55f);
                 Color[] pixels = new Color[TunnelTextureSize * TunnelTextureSize];
 
