@@ -336,7 +336,7 @@ namespace SurvivalMovementExertion
             float fastTapContinuousSeconds = fastTapStartedAt < 0f ? 0f : Mathf.Max(0f, Time.time - fastTapStartedAt);
 
             Logger.LogInfo(
-                "Realistic Running diagnostic: build=1.6.11" +
+                "Realistic Running diagnostic: build=" + PluginVersion +
                 ", dll=" + GetType().Assembly.Location +
                 ", enabled=" + modEnabled.Value +
                 ", running=" + player.IsRunning() +

@@ -43,7 +43,7 @@ namespace SurvivalMovementExertion
             Vector3 moveDirection = player.GetMoveDir();
             moveDirection.y = 0f;
 
-            bool moving = moveDirection.sqrMagnitude > 1.0000001e-06f;
+            bool moving = moveDirection.sqrMagnitude > MinimumInputMagnitude * MinimumInputMagnitude;
             bool actuallySprinting = player.IsRunning() && moving && !ShouldForceExhaustedJog(player);
             float dt = Time.deltaTime;
 
@@ -431,7 +431,7 @@ namespace SurvivalMovementExertion
             Vector3 moveDirection = player.GetMoveDir();
             moveDirection.y = 0f;
 
-            if (moveDirection.sqrMagnitude <= 1.0000001e-06f)
+            if (moveDirection.sqrMagnitude <= MinimumInputMagnitude * MinimumInputMagnitude)
                 return 1f;
 
             Vector3 localDirection = player.transform.InverseTransformDirection(
@@ -515,7 +515,7 @@ namespace SurvivalMovementExertion
             Vector3 moveDirection = player.GetMoveDir();
             moveDirection.y = 0f;
 
-            bool moving = moveDirection.sqrMagnitude > 1.0000001e-06f;
+            bool moving = moveDirection.sqrMagnitude > MinimumInputMagnitude * MinimumInputMagnitude;
             float visualIntensity = GetVisualIntensity(player);
 
             if (!enableCameraSway.Value)
@@ -640,7 +640,7 @@ namespace SurvivalMovementExertion
             if (player == null || player != Player.m_localPlayer) return;
             visualInputPlayer = player;
             rawMovement.y = 0f;
-            visualRawMovementRequested = rawMovement.sqrMagnitude > 1.0000001e-06f;
+            visualRawMovementRequested = rawMovement.sqrMagnitude > MinimumInputMagnitude * MinimumInputMagnitude;
             visualSprintRequested = allowedRun;
         }
 
@@ -652,7 +652,7 @@ namespace SurvivalMovementExertion
             // Without recorded input for this player, movement and sprint are read from the move
             // direction and IsRunning instead.
             bool inputMeasured = visualInputPlayer == player;
-            bool rawMovement = inputMeasured ? visualRawMovementRequested : fallbackMove.sqrMagnitude > 1.0000001e-06f;
+            bool rawMovement = inputMeasured ? visualRawMovementRequested : fallbackMove.sqrMagnitude > MinimumInputMagnitude * MinimumInputMagnitude;
             bool sprintRequested = inputMeasured ? visualSprintRequested : player.IsRunning();
             float tier = pushState == PushState.Adrenaline ? 3f : pushState == PushState.Pushing ? 2f : 1f;
             return VisualRunIntent.GetTarget(

@@ -20,7 +20,7 @@ namespace SurvivalMovementExertion
             {
                 AudioSource[] audioSources = Resources.FindObjectsOfTypeAll<AudioSource>();
                 int playingSources = 0;
-                Logger.LogInfo("Realistic Running audio audit: build=1.6.11, RRMuted=" + audioDebugMuted + ", soloPreview=" + GetAudioSoloPreviewName() + ", totalSources=" + audioSources.Length);
+                Logger.LogInfo("Realistic Running audio audit: build=" + PluginVersion + ", RRMuted=" + audioDebugMuted + ", soloPreview=" + GetAudioSoloPreviewName() + ", totalSources=" + audioSources.Length);
                 for (int i = 0; i < audioSources.Length; i++)
                 {
                     AudioSource source = audioSources[i];
@@ -509,7 +509,7 @@ namespace SurvivalMovementExertion
             if (Input.GetKeyDown(KeyCode.E))
             {
                 // Only taps while running with a nonzero move direction count.
-                if (!player.IsRunning() || player.GetMoveDir().sqrMagnitude <= 1.0000001E-06f)
+                if (!player.IsRunning() || player.GetMoveDir().sqrMagnitude <= MinimumInputMagnitude * MinimumInputMagnitude)
                 {
                     return;
                 }
@@ -546,7 +546,7 @@ namespace SurvivalMovementExertion
                 return;
             }
 
-            float savedState = state.GetFloat(ZdoPushState, -1.0f);
+            float savedState = state.GetFloat(ZdoPushState, ZdoMissingPushState);
             float savedRemaining = state.GetFloat(ZdoPushStateRemaining, 0.0f);
             // The state is stored as a float. Only values in the enum's 0 to 4 range are restored,
             // rounded to the nearest member.
@@ -566,7 +566,7 @@ namespace SurvivalMovementExertion
 
             if (IsPushRecoveryState())
             {
-                float storedMovementRecovery = state.GetFloat(ZdoPushMovementRecovery, -1.0f);
+                float storedMovementRecovery = state.GetFloat(ZdoPushMovementRecovery, ZdoMissingPushState);
                 // A missing movement flag (-1) with stamina above zero abandons recovery. The
                 // UpdatePushMovementRecovery call below then clears the movement fields.
                 if (storedMovementRecovery < 0f && player.GetStamina() > 0f)

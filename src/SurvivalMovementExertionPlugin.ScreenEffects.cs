@@ -318,9 +318,8 @@ namespace SurvivalMovementExertion
             peripheralBlurTextures = new Texture2D[TunnelTextureCount];
             for (int textureIndex = 0; textureIndex < TunnelTextureCount; textureIndex++)
             {
-                // Index 17 maps to amount 1. The array length is TunnelTextureCount, so the last
-                // texture is the fully eased one only when the two agree.
-                float amount = textureIndex / 17f;
+                // The last index maps to amount 1, the fully eased texture.
+                float amount = textureIndex / (TunnelTextureCount - 1f);
                 float eased = SmoothStep01(amount);
                 float clearRadiusAtMaximum = Mathf.Clamp(
                     peripheralBlurClearRadiusAtExhaustion.Value,
@@ -386,7 +385,7 @@ namespace SurvivalMovementExertion
             tunnelTextures = new Texture2D[TunnelTextureCount];
             for (int textureIndex = 0; textureIndex < TunnelTextureCount; textureIndex++)
             {
-                float amount = textureIndex / 17f;
+                float amount = textureIndex / (TunnelTextureCount - 1f);
                 float eased = SmoothStep01(amount);
                 float clearRadiusAtMaximum = Mathf.Clamp(
                     tunnelVisionClearRadiusAtExhaustion.Value,
