@@ -398,7 +398,7 @@ namespace SurvivalMovementExertion
             heavyBreathLayer.Source.loop = false;
             // Gasps spread out as recovery advances. The gap is 0.68 s at progress 0, 1.84 s at
             // 0.5 and 3.0 s at 1.
-            float waveAnimation = Mathf.Lerp(0.68f, 3.0f, ramp);
+            float gaspInterval = Mathf.Lerp(0.68f, 3.0f, ramp);
             // A new gasp starts only when the interval has elapsed and the previous gasp has
             // finished, so the real gap is the longer of the clip length and the interval. Uphill
             // climbing suppresses gasps entirely.
@@ -410,7 +410,7 @@ namespace SurvivalMovementExertion
                 heavyBreathLayer.Source.volume = Mathf.Lerp(Mathf.Clamp01(exhaustionBreathInitialVolume.Value), 0f, ramp);
                 heavyBreathLayer.Source.time = 0f;
                 heavyBreathLayer.Source.Play();
-                baselineExhaustionNextGaspTime = Time.time + waveAnimation;
+                baselineExhaustionNextGaspTime = Time.time + gaspInterval;
             }
             baselineExhaustionBreathingActive = true;
             baselineExhaustionBreathingStatus = !fatigueRecoveryActive
